@@ -88,6 +88,7 @@ namespace Telbeno.Lmo.Versioning
                                                                         previousVersionUpdateData));
                     Logger.WriteLine("DisplayVersionDialog: Loaded version data from VCM config since version data XML does not exist on NTFS.");
                 }
+                IsNewVersionAvailable(previousVersionUpdate, TelbenoVcmConfiguration.Current.VersionUpdate);
                 if (previousData)
                 {
                     previousVersionUpdate.ReplaceWith(TelbenoVcmConfiguration.Current.VersionUpdate);
