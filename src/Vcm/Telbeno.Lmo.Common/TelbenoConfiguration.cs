@@ -16,9 +16,10 @@ namespace Telbeno.Lmo.Common
         {
             m_telbenoUserFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Telbeno", "LMO") + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(m_telbenoUserFolderPath);
-            if (!File.Exists(m_telbenoUserFolderPath + ClientDataFileName))
+            string clientDataFilePath = m_telbenoUserFolderPath + ClientDataFileName;
+            if (!File.Exists(clientDataFilePath))
             {
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ClientDataFileName), m_telbenoUserFolderPath + ClientDataFileName);
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ClientDataFileName), clientDataFilePath);
             }
         }
 
