@@ -99,8 +99,14 @@ namespace Telbeno.Lmo.Versioning
                 versionData.Save(xmlwriter);
                 xmlwriter.Close();
                 Logger.WriteLine("DisplayVersionDialog: Saved version data in version data XML on NTFS.");
+                int lockedSeconds = 0;
                 while (IsFileLocked(new FileInfo(m_ClientDataFilePath)))
                 {
+                    if (!File.Exists(m_ClientDataFilePath) || ++lockedSeconds > 10)
+                    {
+                        Logger.WriteLine("DisplayVersionDialog: Client data XML on NTFS is missing or locked, upgrade reminder skipped.");
+                        return;
+                    }
                     System.Threading.Thread.Sleep(TimeSpan.FromSeconds(1));
                 }
                     
@@ -117,6 +123,7 @@ namespace Telbeno.Lmo.Versioning
                         ManualUpgrade dialog = new ManualUpgrade(ReplacePlaceholders(versionData));
                         m_VersionDialogDisplayed = true;
                         dialog.ShowDialog();
+                        m_VersionDialogDisplayed = false;
                         
                         XElement remindElement = clientDataFile.Root.Element("Remind");
                         if (remindElement != null)
