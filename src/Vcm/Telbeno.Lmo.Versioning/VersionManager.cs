@@ -32,7 +32,7 @@ namespace Telbeno.Lmo.Versioning
 
         private void Current_VersionDialogFrequencyChanged(object obj)
         {
-            ResetDispalyDialogTimer();
+            ResetDialogFrequencyTimer();
         }
 
         private static VersionManager current = null;
@@ -171,7 +171,7 @@ namespace Telbeno.Lmo.Versioning
             //file is not locked
             return false;
         }
-        private void ResetDispalyDialogTimer()
+        private void ResetDialogFrequencyTimer()
         {
             if (m_dialogFrequencyTimer == null)
             {
